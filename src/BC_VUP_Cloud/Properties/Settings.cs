@@ -46,5 +46,17 @@ namespace BC_VUP_Cloud.Properties {
                 this["ModelName"] = value;
             }
         }
+
+        /// <summary>
+        /// Application-scoped, so the exe's .config file can point it at another firmware server.
+        /// </summary>
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("ftp://localhost:2121/")]
+        public string FtpServer {
+            get {
+                return ((string)(this["FtpServer"]));
+            }
+        }
     }
 }
