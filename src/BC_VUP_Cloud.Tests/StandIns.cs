@@ -8,17 +8,24 @@ using Xunit;
 namespace BC_VUP_Cloud.Tests
 {
     /// <summary>
-    /// Starts the FTP stand-in (pyftpdlib serving stubs/ftp) at the address the FtpServer setting names.
+    /// Starts the FTP stand-in (pyftpdlib) at the address the FtpServer setting names, serving a copy of
+    /// stubs/ftp in Served, where tests may add firmware files.
     /// </summary>
     public class StandIns : IDisposable
     {
         public static readonly string Stubs = FindStubs();
+        public readonly string Served = Path.Combine(Path.GetTempPath(), "bc_vup_cloud-tests", "ftp");
         readonly Process Ftp;
 
         public StandIns()
         {
+            Directory.CreateDirectory(Served);
+            foreach (string file in Directory.GetFiles(Path.Combine(Stubs, "ftp")))
+            {
+                File.Copy(file, Path.Combine(Served, Path.GetFileName(file)), true);
+            }
             Uri server = new Uri(Properties.Settings.Default.FtpServer);
-            Ftp = Process.Start(new ProcessStartInfo("/usr/bin/python3", "-m pyftpdlib -p " + server.Port + " -d \"" + Path.Combine(Stubs, "ftp") + "\"") { UseShellExecute = false });
+            Ftp = Process.Start(new ProcessStartInfo("/usr/bin/python3", "-m pyftpdlib -p " + server.Port + " -d \"" + Served + "\"") { UseShellExecute = false });
             for (int tries = 0; ; tries++)
             {
                 try

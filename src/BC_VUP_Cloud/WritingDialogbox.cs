@@ -932,8 +932,9 @@ namespace BC_VUP_Cloud
         {
             StringBuilder sb = new StringBuilder();
 
-            foreach (byte b in a)
+            for (int i = 0; i < size; i++)
             {
+                byte b = a[i];
                 int high;
                 int low;
 
