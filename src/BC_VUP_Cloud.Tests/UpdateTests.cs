@@ -87,6 +87,17 @@ namespace BC_VUP_Cloud.Tests
             Assert.Equal("received 2048 data bytes, sum FC00", Scanner.StandardOutput.ReadLine());
         }
 
+        [Fact]
+        public void FirmwareMissingOnTheServerFailsTheDownload()
+        {
+            StartScanner("");
+
+            Assert.Equal(1, Run("SCX200_V9_09_09.scn"));
+            Assert.Equal(usscMessage.StageTitleMessage[0], Stage);
+            Assert.StartsWith("Updating firmware failed.\n\n", Message);
+            Assert.EndsWith("\n\n" + usscMessage.StageErrorFooder[0], Message);
+        }
+
         [Theory]
         [InlineData("SCX200_V1_02_03.scn", "--model SCX300", null, 1)]
         [InlineData("SCX200_V1_02_03.scn", "--off", usscMsgId.RemoteNoResponse, 1)]
