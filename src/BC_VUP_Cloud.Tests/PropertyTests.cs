@@ -31,14 +31,18 @@ namespace BC_VUP_Cloud.Tests
             Assert.Equal(65536, property.FooterSize);
         }
 
-        [Fact]
-        public void FirmwareNameGivesModelAndVersion()
+        [Theory]
+        [InlineData("/tmp/SCX200_V1_02_03.scn", "Version 1.02.03")]
+        // A last version part of one digit doesn't parse, and leaves that part 0
+        [InlineData("/tmp/SCX200_V1_02_3.scn", "Version 1.02.00")]
+        [InlineData("/tmp/SCX200_V1_2.scn", "Version 1.00")]
+        public void FirmwareNameGivesModelAndVersion(string firmware, string version)
         {
             bvcProperty property = new bvcProperty();
-            property.PathName = "/tmp/SCX200_V1_02_03.scn";
+            property.PathName = firmware;
 
             Assert.Equal("SCX200", property.ModelName);
-            Assert.Equal("Version 1.02.03", property.VersionName);
+            Assert.Equal(version, property.VersionName);
         }
     }
 }

@@ -75,9 +75,12 @@ namespace BC_VUP_Cloud.Tests
         [Theory]
         [InlineData("SCX200_V1_02_03.scn", "")]
         [InlineData("SCX200_V1_02_03.scn", "--power-on")]
+        [InlineData("SCX200_V1_02_13.scn", "")]
         [InlineData("SCX200_V1_02_04.bin", "")]
         public void UpdateFinishes(string firmware, string options)
         {
+            // A text firmware that ends in a blank line
+            File.WriteAllText(Path.Combine(StandIns.Served, "SCX200_V1_02_13.scn"), File.ReadAllText(Path.Combine(StandIns.Served, "SCX200_V1_02_03.scn")) + "\r\n");
             StartScanner(options);
 
             Assert.Equal(0, Run(firmware));
@@ -85,6 +88,19 @@ namespace BC_VUP_Cloud.Tests
             Assert.Equal("Finished", Stage);
             Assert.Equal(new[] { 100, 100 }, Bars);
             Assert.Equal("received 2048 data bytes, sum FC00", Scanner.StandardOutput.ReadLine());
+        }
+
+        [Fact]
+        public void BinWithoutFooterIsSentWhole()
+        {
+            // A model whose bin files have no footer: all the file is sent, and its last block is shorter than the 256 bytes between ACKs
+            File.WriteAllText(Path.Combine(StandIns.Served, "SCX210.bcvup"), "FooterSize\t0\r\n");
+            byte[] bin = File.ReadAllBytes(Path.Combine(StandIns.Served, "SCX200_V1_02_04.bin"));
+            File.WriteAllBytes(Path.Combine(StandIns.Served, "SCX210_V1_00_00.bin"), bin);
+            StartScanner("--model SCX210");
+
+            Assert.Equal(0, Run("SCX210_V1_00_00.bin"));
+            Assert.Equal("received 2112 data bytes, sum " + (bin.Sum(b => b) & 0xFFFF).ToString("X4"), Scanner.StandardOutput.ReadLine());
         }
 
         [Fact]

@@ -606,6 +606,12 @@ namespace BC_VUP_Cloud
                             Worker.ReportProgress(LineProgress);
                         }
 
+                        // A line shorter than a record type, such as a blank last line, holds no record and is not sent
+                        if (packet.Length < 2)
+                        {
+                            continue;
+                        }
+
                         if (!String.IsNullOrEmpty(rx_buff = hRemote.IngoreRecved()))
                         {
                             if (AppProperty.bManualMode)
@@ -691,7 +697,7 @@ namespace BC_VUP_Cloud
                     {
                         // レコードタイプ
                         string RecordType;
-                        RecordType = packet.Substring(0, 2).ToUpper();
+                        RecordType = (packet.Length < 2) ? "" : packet.Substring(0, 2).ToUpper();
                         switch (RecordType)
                         {
                             case "S0":

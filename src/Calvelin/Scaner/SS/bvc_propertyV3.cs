@@ -505,11 +505,11 @@ namespace Calvelin.Scaner.SS
             if (Tokens.Length == 2)
             {
 
-                // Substring throws if the first token is empty or the second token is shorter than
-                // two characters. Those exceptions reach the caller, so this method does not
-                // return false for them.
+                // Substring throws if the first token is empty. That exception reaches the caller,
+                // so this method does not return false for it. A second token shorter than two
+                // characters fails the parse.
                 Success_Parse = int.TryParse(Tokens[0].Substring(1), out version.Major);
-                Success_Parse &= int.TryParse(Tokens[1].Substring(0, 2), out version.Middle);
+                Success_Parse &= Tokens[1].Length >= 2 && int.TryParse(Tokens[1].Substring(0, 2), out version.Middle);
                 version.Minor = 0;
                 version.bM_MM_MM = false;
                 
@@ -521,7 +521,7 @@ namespace Calvelin.Scaner.SS
             {
                 Success_Parse = int.TryParse(Tokens[0].Substring(1), out version.Major);
                 Success_Parse &= int.TryParse(Tokens[1], out version.Middle);
-                Success_Parse &= int.TryParse(Tokens[2].Substring(0, 2), out version.Minor);
+                Success_Parse &= Tokens[2].Length >= 2 && int.TryParse(Tokens[2].Substring(0, 2), out version.Minor);
                 version.bM_MM_MM = true;
                 version.ver_prefix=Tokens[0].Substring(0, 1);
                 if (Tokens[2].Length >= 3)
