@@ -111,7 +111,7 @@ namespace BC_VUP_Cloud.Tests
             Assert.Equal(1, Run("SCX200_V9_09_09.scn"));
             Assert.Equal(usscMessage.StageTitleMessage[0], Stage);
             Assert.StartsWith("Updating firmware failed.\n\n", Message);
-            Assert.EndsWith("\n\n" + usscMessage.StageErrorFooder[0], Message);
+            Assert.EndsWith("\n\n" + usscMessage.StageErrorFooter[0], Message);
         }
 
         [Theory]
@@ -133,7 +133,7 @@ namespace BC_VUP_Cloud.Tests
             Assert.Equal(1, Run(firmware));
             string reason = (id == null) ? usscMessage.GetMismatchFirmwareMessage("SCX300", "SCX200") : usscMessage.GetMessage(id.Value);
             Assert.StartsWith("Updating firmware failed.\n\n" + reason, Message);
-            string footer = usscMessage.StageErrorFooder[stage];
+            string footer = usscMessage.StageErrorFooter[stage];
             if (id != null)
             {
                 // The recovery instruction follows from the erase stage on, and when no scanner answered

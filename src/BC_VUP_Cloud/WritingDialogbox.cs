@@ -26,7 +26,7 @@ namespace BC_VUP_Cloud
         private bool bDispWritingMode = false;
 
         protected string[] TitleMes = null;
-        protected string[] ErrorFooderMes = null;
+        protected string[] ErrorFooterMes = null;
         protected List<string> ProgressMessages = new List<string>();
         protected List<int> ProgressPercentages = new List<int>();
 
@@ -114,8 +114,8 @@ namespace BC_VUP_Cloud
             this.ShowInTaskbar = false;
             this.SizeGripStyle = System.Windows.Forms.SizeGripStyle.Hide;
             this.StartPosition = System.Windows.Forms.FormStartPosition.CenterParent;
-            this.Load += new System.EventHandler(this.WrteDlg_Load);
-            this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.WrteDlg_FormClosing);
+            this.Load += new System.EventHandler(this.WritingDialogbox_Load);
+            this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.WritingDialogbox_FormClosing);
             this.ResumeLayout(false);
             this.PerformLayout();
         }
@@ -129,13 +129,13 @@ namespace BC_VUP_Cloud
             bDispWritingMode = false;
         }
 
-        private void WrteDlg_Load(object sender, EventArgs e)
+        private void WritingDialogbox_Load(object sender, EventArgs e)
         {
             this.Text = DEFINE.ApplicationName;
             labelTitle.Text = "Model = " + AppProperty.ModelName + "   Firmware = " + AppProperty.VersionName;
 
             TitleMes = Calvelin.Scaner.SS.usscMessage.StageTitleMessage;
-            ErrorFooderMes = Calvelin.Scaner.SS.usscMessage.StageErrorFooder;
+            ErrorFooterMes = Calvelin.Scaner.SS.usscMessage.StageErrorFooter;
 
             int[] percentages;
             percentages = new int[] {
@@ -155,7 +155,7 @@ namespace BC_VUP_Cloud
             backgroundWorker1.RunWorkerAsync();
         }
 
-        private void WrteDlg_FormClosing(object sender, FormClosingEventArgs e)
+        private void WritingDialogbox_FormClosing(object sender, FormClosingEventArgs e)
         {
             backgroundWorker1.CancelAsync();
         }
@@ -250,7 +250,7 @@ namespace BC_VUP_Cloud
                 else
                 {
                     // エラーメッセージ作成
-                    string ErrorMessage = "Updating firmware failed." + "\n\n" + message + "\n\n" + ErrorFooderMes[(int)CurrentStage];
+                    string ErrorMessage = "Updating firmware failed." + "\n\n" + message + "\n\n" + ErrorFooterMes[(int)CurrentStage];
                     if (bDispWritingMode || (CurrentStage >= 2))
                     {
                         ErrorMessage = usscMessage.MakeRecoveryMessage(ErrorMessage, AppProperty.szRecovery);
@@ -451,7 +451,7 @@ namespace BC_VUP_Cloud
         {
             // 受信バッファクリア
             hRemote.Command("", null);
-            hRemote.IngoreRecved();
+            hRemote.IgnoreReceived();
 
             string rx_buff;
 
@@ -504,7 +504,7 @@ namespace BC_VUP_Cloud
             }
 #endif
             // 2019/7/8  V1.0.8
-            if (!AppProperty.FixBaudrare)
+            if (!AppProperty.FixBaudrate)
             {
                 hRemote.Command("*SPD " + AppProperty.PrimaryBaudrate.ToString(), null);
                 Thread.Sleep(500);
@@ -612,7 +612,7 @@ namespace BC_VUP_Cloud
                             continue;
                         }
 
-                        if (!String.IsNullOrEmpty(rx_buff = hRemote.IngoreRecved()))
+                        if (!String.IsNullOrEmpty(rx_buff = hRemote.IgnoreReceived()))
                         {
                             if (AppProperty.bManualMode)
                             {
@@ -780,7 +780,7 @@ namespace BC_VUP_Cloud
             return BlockSize;
         }
 
-        private bool CheckSum(string rx_buff, ushort checksum_on_fle)
+        private bool CheckSum(string rx_buff, ushort checksum_on_file)
         {
             bool bClean = false;
             string[] lines = rx_buff.Split('=');
@@ -795,7 +795,7 @@ namespace BC_VUP_Cloud
                     ushort checksum;
                     if (ushort.TryParse(tempstr, System.Globalization.NumberStyles.HexNumber, null, out checksum))
                     {
-                        if (checksum_on_fle == checksum)
+                        if (checksum_on_file == checksum)
                         {
                             bClean = true;
                         }
@@ -815,10 +815,10 @@ namespace BC_VUP_Cloud
             int NumUploaded = 0;
             int LineProgress = 0;
             FileStream file = null;
-            int FileSIze;
+            int FileSize;
 
             ushort checksum_on_file;
-            AnalyzeFirmwareBin(AppProperty.PathName, out checksum_on_file, out FileSIze);
+            AnalyzeFirmwareBin(AppProperty.PathName, out checksum_on_file, out FileSize);
 
             try
             {
@@ -831,7 +831,7 @@ namespace BC_VUP_Cloud
 
                     while ((NumRead = file.Read(data, 0, intBlockSize)) > 0)
                     {
-                        if (NumUploaded >= (FileSIze - AppProperty.FooterSize))
+                        if (NumUploaded >= (FileSize - AppProperty.FooterSize))
                         {
                             break;
                         }
@@ -842,7 +842,7 @@ namespace BC_VUP_Cloud
                             return;
                         }
 
-                        if (!String.IsNullOrEmpty(rx_buff = hRemote.IngoreRecved()))
+                        if (!String.IsNullOrEmpty(rx_buff = hRemote.IgnoreReceived()))
                         {
                             if (AppProperty.bManualMode)
                             {
@@ -862,7 +862,7 @@ namespace BC_VUP_Cloud
                             NumUploaded += NumRead;
 
                             // 進捗取得
-                            long LongPercentage = ((long)NumUploaded * 1000L / FileSIze + 5) / 10;
+                            long LongPercentage = ((long)NumUploaded * 1000L / FileSize + 5) / 10;
                             if (LongPercentage > 100)
                             {
                                 LongPercentage = 100;

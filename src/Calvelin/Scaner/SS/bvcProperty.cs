@@ -36,7 +36,7 @@ namespace Calvelin.Scaner.SS
             this.HalfDuplex = false;
             this.rmotModelName = "";
             this.bootModelName = "";
-            this.FixBaudrare = false;
+            this.FixBaudrate = false;
             this.TimeoutReboot = 10000;
             this.TimeoutAck = 3000;
             this.TimeoutErase = 30000;
@@ -114,7 +114,7 @@ namespace Calvelin.Scaner.SS
         internal bool HalfDuplex;
         internal String rmotModelName;
         internal String bootModelName;
-        internal bool FixBaudrare;
+        internal bool FixBaudrate;
         internal bool MaskCom1;
         internal bool VisibleBaudrate;
         internal int MaxBaudrate;
@@ -351,7 +351,7 @@ namespace Calvelin.Scaner.SS
                     this.Analyze(Tokens, "TimeoutReboot", ref this.TimeoutReboot);
                     this.Analyze(Tokens, "ResMdl", ref this.rmotModelName);
                     this.Analyze(Tokens, "ResBMdl", ref this.bootModelName);
-                    this.Analyze(Tokens, "FixBaudrate", ref this.FixBaudrare);
+                    this.Analyze(Tokens, "FixBaudrate", ref this.FixBaudrate);
                     this.Analyze(Tokens, "MaskCom1", ref this.MaskCom1);
                     this.Analyze(Tokens, "VisibleBaudrate", ref this.VisibleBaudrate);
                     this.Analyze(Tokens, "MinBaudrate", ref this.MinBaudrate);
@@ -537,11 +537,11 @@ namespace Calvelin.Scaner.SS
         /// The short form is always used when the version was parsed from two tokens, whatever the
         /// flag says. For example, Middle 3 with suffix "b" prints as "Version 1.03b".
         /// </summary>
-        public String ToString(bool bDisplyMinorVersion)
+        public String ToString(bool bDisplayMinorVersion)
         {
             if (this.bM_MM_MM)
             {
-                if (bDisplyMinorVersion)
+                if (bDisplayMinorVersion)
                     return "Version " + this.Major.ToString() + "." + this.Middle.ToString("d2") + "." + this.Minor.ToString("d2") + this.ver_suffix;
             }
             return "Version " + this.Major.ToString() + "." + this.Middle.ToString("d2")+ this.ver_suffix;
@@ -553,7 +553,7 @@ namespace Calvelin.Scaner.SS
         /// When the numbers are equal, the suffixes decide the order, and an empty suffix sorts
         /// before any non-empty one.
         /// </summary>
-        public int CompaerTo(int Major, int Middle, int Minor, string ver_suffix)
+        public int CompareTo(int Major, int Middle, int Minor, string ver_suffix)
         {
             int result;
             int src_version = 0,
@@ -572,9 +572,9 @@ namespace Calvelin.Scaner.SS
                 return result;
             return String.Compare(this.ver_suffix, ver_suffix);
         }
-        public int CompaerTo(CVersion b)
+        public int CompareTo(CVersion b)
         {
-            return this.CompaerTo(b.Major, b.Middle, b.Minor, b.ver_suffix);
+            return this.CompareTo(b.Major, b.Middle, b.Minor, b.ver_suffix);
         }
         
     }
@@ -619,7 +619,7 @@ namespace Calvelin.Scaner.SS
                 return -1;
             if (y == null)
                 return 1;
-            return x.CompaerTo(y);
+            return x.CompareTo(y);
         }
     }
 }

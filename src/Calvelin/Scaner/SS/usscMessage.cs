@@ -25,7 +25,7 @@ namespace Calvelin.Scaner.SS
         /// <summary>
         /// 失敗したステージ(0～5)ごとのエラーメッセージの結び
         /// </summary>
-        internal static string[] StageErrorFooder = new string[] {
+        internal static string[] StageErrorFooter = new string[] {
             "The firmware could not be downloaded. Check the connection to the internet.",
             "The scanner could not be connected. Check the cable, the COM port and that the scanner is on.",
             "Erasing the scanner's memory failed.",

@@ -98,7 +98,7 @@ namespace Calvelin.Scaner.SS
             }
 
             //スイープログのクローズ
-            Library.usscLog.Clsoe();
+            Library.usscLog.Close();
         }
 
 
@@ -446,7 +446,7 @@ namespace Calvelin.Scaner.SS
         /// バッファ上に残ったデータをスキップ
         /// </summary>
         /// <returns>内容（ない場合はnull）</returns>
-        internal string IngoreRecved()
+        internal string IgnoreReceived()
         {
             string str = null;
             // Returns null, not an empty string, when nothing is waiting.

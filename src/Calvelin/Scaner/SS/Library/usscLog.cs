@@ -27,7 +27,7 @@ namespace Calvelin.Scaner.SS.Library
         /// </summary>
         internal static void Open()
         {
-            Clsoe();
+            Close();
             Directory.CreateDirectory(Path.GetDirectoryName(FileName));
             Writer = new StreamWriter(FileName, true);
             Writer.AutoFlush = true;
@@ -37,7 +37,7 @@ namespace Calvelin.Scaner.SS.Library
         /// <summary>
         /// ログのクローズ。オープンしていない場合は何もしない
         /// </summary>
-        internal static void Clsoe()
+        internal static void Close()
         {
             if (Writer != null)
             {
