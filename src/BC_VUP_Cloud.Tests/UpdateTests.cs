@@ -54,8 +54,8 @@ namespace BC_VUP_Cloud.Tests
                     {
                         Message = (string)form.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
                         Form dialog = Application.OpenForms.OfType<WritingDialogbox>().Single();
-                        Stage = dialog.Controls["label1"].Text;
-                        Bars = new[] { ((ProgressBar)dialog.Controls["progressBar1"]).Value, ((ProgressBar)dialog.Controls["progressBar2"]).Value };
+                        Stage = dialog.Controls["labelStage"].Text;
+                        Bars = new[] { ((ProgressBar)dialog.Controls["progressBarTotal"]).Value, ((ProgressBar)dialog.Controls["progressBarStage"]).Value };
                         form.Close();
                     }
                 }

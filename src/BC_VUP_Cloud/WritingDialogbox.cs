@@ -15,9 +15,9 @@ namespace BC_VUP_Cloud
     public class WritingDialogbox : Form
     { 
         private IContainer components;
-        private ProgressBar progressBar2;
-        private ProgressBar progressBar1;
-        private Label label1;
+        private ProgressBar progressBarStage;
+        private ProgressBar progressBarTotal;
+        private Label labelStage;
         private BackgroundWorker backgroundWorker1;
         private Label labelTitle;
 
@@ -45,37 +45,37 @@ namespace BC_VUP_Cloud
 
         private void InitializeComponent()
         {
-            this.progressBar2 = new System.Windows.Forms.ProgressBar();
-            this.progressBar1 = new System.Windows.Forms.ProgressBar();
-            this.label1 = new System.Windows.Forms.Label();
+            this.progressBarStage = new System.Windows.Forms.ProgressBar();
+            this.progressBarTotal = new System.Windows.Forms.ProgressBar();
+            this.labelStage = new System.Windows.Forms.Label();
             this.backgroundWorker1 = new System.ComponentModel.BackgroundWorker();
             this.labelTitle = new System.Windows.Forms.Label();
             this.SuspendLayout();
             // 
-            // progressBar2
+            // progressBarStage
             // 
-            this.progressBar2.Location = new System.Drawing.Point(24, 109);
-            this.progressBar2.Margin = new System.Windows.Forms.Padding(3, 4, 3, 4);
-            this.progressBar2.Name = "progressBar2";
-            this.progressBar2.Size = new System.Drawing.Size(450, 18);
-            this.progressBar2.TabIndex = 8;
+            this.progressBarStage.Location = new System.Drawing.Point(24, 109);
+            this.progressBarStage.Margin = new System.Windows.Forms.Padding(3, 4, 3, 4);
+            this.progressBarStage.Name = "progressBarStage";
+            this.progressBarStage.Size = new System.Drawing.Size(450, 18);
+            this.progressBarStage.TabIndex = 8;
             // 
-            // progressBar1
+            // progressBarTotal
             // 
-            this.progressBar1.Location = new System.Drawing.Point(24, 61);
-            this.progressBar1.Margin = new System.Windows.Forms.Padding(3, 4, 3, 4);
-            this.progressBar1.Name = "progressBar1";
-            this.progressBar1.Size = new System.Drawing.Size(450, 18);
-            this.progressBar1.TabIndex = 7;
+            this.progressBarTotal.Location = new System.Drawing.Point(24, 61);
+            this.progressBarTotal.Margin = new System.Windows.Forms.Padding(3, 4, 3, 4);
+            this.progressBarTotal.Name = "progressBarTotal";
+            this.progressBarTotal.Size = new System.Drawing.Size(450, 18);
+            this.progressBarTotal.TabIndex = 7;
             // 
-            // label1
+            // labelStage
             // 
-            this.label1.AutoSize = true;
-            this.label1.Location = new System.Drawing.Point(21, 89);
-            this.label1.Name = "label1";
-            this.label1.Size = new System.Drawing.Size(93, 16);
-            this.label1.TabIndex = 5;
-            this.label1.Text = "Stage 1 : xxxx";
+            this.labelStage.AutoSize = true;
+            this.labelStage.Location = new System.Drawing.Point(21, 89);
+            this.labelStage.Name = "labelStage";
+            this.labelStage.Size = new System.Drawing.Size(93, 16);
+            this.labelStage.TabIndex = 5;
+            this.labelStage.Text = "Stage 1 : xxxx";
             // 
             // backgroundWorker1
             // 
@@ -101,9 +101,9 @@ namespace BC_VUP_Cloud
             this.ClientSize = new System.Drawing.Size(483, 184);
             this.ControlBox = false;
             this.Controls.Add(this.labelTitle);
-            this.Controls.Add(this.progressBar2);
-            this.Controls.Add(this.progressBar1);
-            this.Controls.Add(this.label1);
+            this.Controls.Add(this.progressBarStage);
+            this.Controls.Add(this.progressBarTotal);
+            this.Controls.Add(this.labelStage);
             this.Font = new System.Drawing.Font("Arial", 9.75F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
             this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.Fixed3D;
             this.Margin = new System.Windows.Forms.Padding(4);
@@ -174,7 +174,7 @@ namespace BC_VUP_Cloud
 
                 if (ProgressMessages.Count > CurrentStage)
                 {
-                    label1.Text = ProgressMessages[CurrentStage];
+                    labelStage.Text = ProgressMessages[CurrentStage];
                     CurrentOffset = 0;
                     for (int i = 0; i < CurrentStage; i++)
                     {
@@ -185,14 +185,14 @@ namespace BC_VUP_Cloud
                         CurrentOffset = 100;
                     }
 
-                    progressBar1.Value = CurrentOffset;
+                    progressBarTotal.Value = CurrentOffset;
                     if (CurrentOffset >= 100)
                     {
-                        progressBar2.Value = 100;
+                        progressBarStage.Value = 100;
                     }
                     else
                     {
-                        progressBar2.Value = 0;
+                        progressBarStage.Value = 0;
                     }
                 }
             }
@@ -209,14 +209,14 @@ namespace BC_VUP_Cloud
                 {
                     position = 100;
                 }
-                progressBar1.Value = position;
+                progressBarTotal.Value = position;
 
                 position = e.ProgressPercentage;
                 if (position > 100)
                 {
                     position = 100;
                 }
-                progressBar2.Value = position;
+                progressBarStage.Value = position;
             }
         }
 
@@ -481,11 +481,11 @@ namespace BC_VUP_Cloud
                 Boolean bSupport = false;
                 hRemote.Command("*FDP", null, out rx_buff);
 
-                string[] lines = rx_buff.Split(' ');
-                if (2 <= lines.Length)
+                string[] tokens = rx_buff.Split(' ');
+                if (2 <= tokens.Length)
                 {
                     decimal tempDecimal;
-                    decimal.TryParse(lines[1], out tempDecimal);
+                    decimal.TryParse(tokens[1], out tempDecimal);
 
                     bSupport = (2.0m <= tempDecimal);
                 }
@@ -624,7 +624,7 @@ namespace BC_VUP_Cloud
 
                         // 機器に1行転送する
                         hRemote.TransferPacket(packet);
-                        BlockSize += getPayloadSize(packet);
+                        BlockSize += GetPayloadSize(packet);
 
                         if (AppProperty.HandshakeSize > 0)
                         {
@@ -745,7 +745,7 @@ namespace BC_VUP_Cloud
             }
         }
 
-        private int getPayloadSize(string packet)
+        private int GetPayloadSize(string packet)
         {
             if (packet.Length <= 4)
             {
@@ -783,10 +783,10 @@ namespace BC_VUP_Cloud
         private bool CheckSum(string rx_buff, ushort checksum_on_file)
         {
             bool bClean = false;
-            string[] lines = rx_buff.Split('=');
-            if (2 <= lines.Length)
+            string[] tokens = rx_buff.Split('=');
+            if (2 <= tokens.Length)
             {
-                string tempstr = lines[1].ToUpper();
+                string tempstr = tokens[1].ToUpper();
                 tempstr = tempstr.Trim();
                 tempstr = tempstr.TrimEnd('H');
 
@@ -934,13 +934,13 @@ namespace BC_VUP_Cloud
             '8', '9', 'A', 'B', 'C', 'D', 'E', 'F' 
         };
 
-        private string BinToString(byte[] a, int size)
+        private string BinToString(byte[] data, int size)
         {
             StringBuilder sb = new StringBuilder();
 
             for (int i = 0; i < size; i++)
             {
-                byte b = a[i];
+                byte b = data[i];
                 int high;
                 int low;
 

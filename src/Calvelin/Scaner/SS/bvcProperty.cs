@@ -34,7 +34,7 @@ namespace Calvelin.Scaner.SS
             this.BpsInitial = 1;
             this.BpsPrimary = 5;
             this.HalfDuplex = false;
-            this.rmotModelName = "";
+            this.remoteModelName = "";
             this.bootModelName = "";
             this.FixBaudrate = false;
             this.TimeoutReboot = 10000;
@@ -112,7 +112,7 @@ namespace Calvelin.Scaner.SS
         internal int TimeoutChecksum;
         internal int TimeoutReboot;
         internal bool HalfDuplex;
-        internal String rmotModelName;
+        internal String remoteModelName;
         internal String bootModelName;
         internal bool FixBaudrate;
         internal bool MaskCom1;
@@ -219,11 +219,11 @@ namespace Calvelin.Scaner.SS
         /// Falls back to the model name taken from the file name when the settings file gives no
         /// "ResMdl" value. BootModelName does the same with "ResBMdl".
         /// </summary>
-        internal String RmotModelName { 
+        internal String RemoteModelName { 
             get 
             {
-                if (!String.IsNullOrEmpty(rmotModelName))
-                    return rmotModelName;
+                if (!String.IsNullOrEmpty(remoteModelName))
+                    return remoteModelName;
                 return this.RawModelName;
             }
         }
@@ -349,7 +349,7 @@ namespace Calvelin.Scaner.SS
                     this.Analyze(Tokens, "TimeoutErase", ref this.TimeoutErase);
                     this.Analyze(Tokens, "TimeoutChecksum", ref this.TimeoutChecksum);
                     this.Analyze(Tokens, "TimeoutReboot", ref this.TimeoutReboot);
-                    this.Analyze(Tokens, "ResMdl", ref this.rmotModelName);
+                    this.Analyze(Tokens, "ResMdl", ref this.remoteModelName);
                     this.Analyze(Tokens, "ResBMdl", ref this.bootModelName);
                     this.Analyze(Tokens, "FixBaudrate", ref this.FixBaudrate);
                     this.Analyze(Tokens, "MaskCom1", ref this.MaskCom1);
