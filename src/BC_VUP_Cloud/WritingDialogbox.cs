@@ -204,7 +204,7 @@ namespace BC_VUP_Cloud
 
                 offset = CurrentOffset;
                 range = ProgressPercentages[CurrentStage];
-                position = (offset + (int)((double)range * (double)e.ProgressPercentage / 100.0 + 0.5));
+                position = offset + (int)(range * e.ProgressPercentage / 100.0 + 0.5);
                 if (position > 100)
                 {
                     position = 100;
@@ -250,7 +250,7 @@ namespace BC_VUP_Cloud
                 else
                 {
                     // エラーメッセージ作成
-                    string ErrorMessage = "Updating firmware failed." + "\n\n" + message + "\n\n" + ErrorFooterMes[(int)CurrentStage];
+                    string ErrorMessage = "Updating firmware failed." + "\n\n" + message + "\n\n" + ErrorFooterMes[CurrentStage];
                     if (bDispWritingMode || (CurrentStage >= 2))
                     {
                         ErrorMessage = usscMessage.MakeRecoveryMessage(ErrorMessage, AppProperty.szRecovery);
@@ -594,7 +594,7 @@ namespace BC_VUP_Cloud
                         }
 
                         LineCount++;
-                        int percentage = (int)((LineCount * 1000 / NumLines + 5) / 10);
+                        int percentage = (LineCount * 1000 / NumLines + 5) / 10;
                         if (percentage > 100)
                         {
                             percentage = 100;
@@ -974,10 +974,7 @@ namespace BC_VUP_Cloud
                 if (0 < AppProperty.VersionInFooter)
                 {
                     string tailVersion;
-                    if (0 < AppProperty.VersionInFooter)
-                    {
-                        tailVersion = GetStringInFooter(newFileBytes, FileSize - AppProperty.VersionInFooter);
-                    }
+                    tailVersion = GetStringInFooter(newFileBytes, FileSize - AppProperty.VersionInFooter);
                 }
 
                 byte checksumH;
@@ -1014,8 +1011,7 @@ namespace BC_VUP_Cloud
                 }
                 data.Add(ch);
             }
-            byte[] a = data.ToArray();
-            return Encoding.ASCII.GetString(a);
+            return Encoding.ASCII.GetString(data.ToArray());
         }
     }
 }

@@ -51,8 +51,7 @@ namespace Calvelin.Scaner.SS
             this.szEofSignature = "";
             this.b_BigEndian = true;
             this.szExtOfFirm = ".scn";
-            // Set to 65536 bytes.
-            this.FooterSize = 65535 + 1;
+            this.FooterSize = 65536;
             this.ModelNameInFooter = 40;
             this.VersionInFooter = 22;
             this.b_WriteBootByBin = false;
@@ -258,8 +257,7 @@ namespace Calvelin.Scaner.SS
         private void AnalyzeFileName(String FileName)
         {
             String FileNameWithoutExt = Path.GetFileNameWithoutExtension(FileName);
-            String rawModelName = FileNameWithoutExt;
-            String[] tokens = rawModelName.Split('_');
+            String[] tokens = FileNameWithoutExt.Split('_');
             bool bVersionParsingDone = false;
             StringBuilder sbVersion = new StringBuilder();
             this.RawModelName = "";
@@ -471,7 +469,7 @@ namespace Calvelin.Scaner.SS
         /// </summary>
         public CVersion(String s, char Terminator)
         {
-            CVersion work = new CVersion();
+            CVersion work;
             CVersion.TryParse(s, Terminator, out work);
             this.Major = work.Major;
             this.Middle = work.Middle;
