@@ -3,7 +3,7 @@ namespace Calvelin.Scaner.SS
     /// <summary>
     /// メッセージリソースのID番号
     /// </summary>
-    /// <remarks>Resource/Message.xmlの並び順に従う<\remarks>
+    /// <remarks>Resource/Message.xmlの並び順に従う</remarks>
     public enum usscMsgId
     {
         RemoteNotSelectedCom,               //COMポートが指定されていない
